@@ -416,6 +416,7 @@ namespace vpop3settings
                         // repeated name, and the catch below would then end the whole command.
                         changes.Add(rdr[0].ToString(), rdr[1].ToString());
                     }
+                    rdr.Close();
 
                     // This update matches the name exactly, unlike SET, because the names come
                     // straight from the rows just read.
@@ -522,6 +523,7 @@ namespace vpop3settings
                         Console.WriteLine("Basic Webmail folder content check passed");
                     }
                 }
+                dr.Close();
             }
 
             Console.WriteLine("\n\nChecking Webmail service bindings");
@@ -536,6 +538,7 @@ namespace vpop3settings
                 {
                     wmpath = dr[1].ToString();
                 }
+                dr.Close();
             }
 
             string[] lines;
@@ -602,6 +605,7 @@ namespace vpop3settings
                 {
                     wmpath = dr[1].ToString();
                 }
+                dr.Close();
             }
             // Permission rules are stored one per line, with fields separated by |.
             lines = wmpath.Split('\n');
@@ -693,6 +697,7 @@ namespace vpop3settings
                 {
                     wmpath = dr[1].ToString();
                 }
+                dr.Close();
             }
 
             lines = wmpath.Split('\n');
@@ -782,6 +787,7 @@ namespace vpop3settings
                 {
                     Console.WriteLine(" - {0}", dr[0].ToString());
                 }
+                dr.Close();
             }
 
             // This address assumes the default binding above is in effect.
