@@ -4,6 +4,7 @@
 # and database, and loads the tables of tables.sql. Run as root; safe to run again while it is up.
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
+cd /tmp
 bin=/usr/lib/postgresql/15/bin
 data=/tmp/settings-pgdata
 port=5433
