@@ -326,8 +326,9 @@ namespace vpop3settings
                     NpgsqlParameter parmval1 = new NpgsqlParameter("value1", NpgsqlTypes.NpgsqlDbType.Varchar);
                     cmd.Parameters.Add(parmval1);
                     // Shell-style wildcards become LIKE wildcards: * becomes %, ? becomes _. LIST
-                    // passes "*", which matches every name.
-                    parmval1.Value = search.Replace('*', '%').Replace('?', '_');
+                    // passes "*", which matches every name. Backslashes are doubled first, as
+                    // ILIKE treats a backslash as its escape character.
+                    parmval1.Value = search.Replace("\\", "\\\\").Replace('*', '%').Replace('?', '_');
 
                     NpgsqlDataReader rdr = cmd.ExecuteReader();
                     while (rdr.Read())
@@ -343,8 +344,9 @@ namespace vpop3settings
                         }
                     }
                 }
-                catch (Exception)
+                catch (Exception err)
                 {
+                    Console.WriteLine(err.ToString());
                 }
 
             }
@@ -364,7 +366,7 @@ namespace vpop3settings
                     cmd.Parameters.Add(parmsearch);
                     // This is the same wildcard translation as GetSettingList, but it is applied
                     // to the value column.
-                    parmsearch.Value = search.Replace('*', '%').Replace('?', '_');
+                    parmsearch.Value = search.Replace("\\", "\\\\").Replace('*', '%').Replace('?', '_');
 
                     NpgsqlDataReader rdr = cmd.ExecuteReader();
                     while (rdr.Read())
@@ -373,8 +375,9 @@ namespace vpop3settings
                         Console.WriteLine(String.Format("{0}:{1}", rdr[0], data));
                     }
                 }
-                catch (Exception)
+                catch (Exception err)
                 {
+                    Console.WriteLine(err.ToString());
                 }
  
             }

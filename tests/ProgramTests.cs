@@ -121,12 +121,15 @@ namespace vpop3settings.Tests
         [Fact]
         public void GetMatchesWildcardsIgnoringCaseAndEscapesValues()
         {
-            Reset("beta", "b", "Alpine", "x", "alpha", "a'\"\\\n\r\t", "gamma", "al").Dispose();
+            Reset("beta", "b", "Alpine", "x", "alpha", "a'\"\\\n\r\t", "gamma", "al", "\\Svc\\Name", "v").Dispose();
 
             var (code, output) = Run(null, "GET", "AL?*");
             Assert.Equal(0, code);
             Assert.StartsWith(Header, output);
             Assert.EndsWith("\nalpha:a\\'\\\"\\\\\\n\\r\\t\nAlpine:x\n", output);
+
+            (code, output) = Run(null, "-q", "GET", "\\svc\\N?me");
+            Assert.Equal("\\Svc\\Name:v\n", output);
         }
 
         [Fact]
@@ -162,6 +165,9 @@ namespace vpop3settings.Tests
             var (code, output) = Run(null, "-q", "SEARCH", "*mail*");
             Assert.Equal(0, code);
             Assert.Equal("Path:C:\\\\MAIL\\\\in\nz:my mail\n", output);
+
+            (code, output) = Run(null, "-q", "SEARCH", "c:\\mail\\*");
+            Assert.Equal("Path:C:\\\\MAIL\\\\in\n", output);
         }
 
         [Fact]
