@@ -16,7 +16,9 @@ if [ ! -f $data/PG_VERSION ]; then
     install -d -o postgres -g postgres $data
     as_postgres $bin/initdb -D $data -U postgres --auth-local=trust --auth-host=scram-sha-256 >/dev/null
 fi
-if ! as_postgres $bin/pg_ctl -D $data status >/dev/null; then
+if ! $bin/pg_isready -q -h /tmp -p $port; then
+    # a server that no longer answers (its processes ended) may leave lock files whose PID is reused
+    rm -f $data/postmaster.pid /tmp/.s.PGSQL.$port.lock
     as_postgres $bin/pg_ctl -D $data -w -l $data/log \
         -o "-p $port -k /tmp -c listen_addresses=127.0.0.1" start
 fi
